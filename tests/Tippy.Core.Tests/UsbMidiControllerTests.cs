@@ -74,7 +74,6 @@ public sealed class UsbMidiControllerTests
 
         var json = JsonSerializer.Serialize(original);
         var loaded = JsonSerializer.Deserialize<UsbMidiInputDefinition>(json)!;
-        loaded.Normalize();
 
         Assert.DoesNotContain(nameof(UsbMidiInputDefinition.SwitchCount), json);
         Assert.Equal(original.Id, loaded.Id);
