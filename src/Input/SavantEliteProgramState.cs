@@ -29,12 +29,12 @@ public sealed class SavantEliteProgramState
                 throw new InvalidDataException("Unexpected FS30A switch identifier.");
             present[id - 5] = true;
         }
-        // Until a report arrives with nothing held, every report is swallowed and _held stays
-        // false. A pedal that is already down at startup therefore gives neither a press nor a
-        // later release; its first edge is a press after it has been let go.
+        // The first report is taken as the held state and gives no edges. A pedal that is already
+        // down at startup therefore gives no press, but its later release is reported.
         if (!_armed)
         {
-            _armed = !present.Contains(true);
+            present.CopyTo(_held);
+            _armed = true;
             return Array.Empty<PedalTransition>();
         }
         var result = new List<PedalTransition>();
@@ -49,7 +49,7 @@ public sealed class SavantEliteProgramState
 
     /// <summary>
     /// This emits releases only for switches currently held. It then disarms, so after a reconnect
-    /// the next reports are again ignored until all switches are seen up.
+    /// the next report is again taken as the held state.
     /// </summary>
     public IReadOnlyList<PedalTransition> ReleaseAll()
     {

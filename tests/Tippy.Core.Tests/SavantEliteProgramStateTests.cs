@@ -27,7 +27,7 @@ public sealed class SavantEliteProgramStateTests
     }
 
     [Fact]
-    public void ReleaseAllReleasesHeldPedalsThenWaitsForAllUp()
+    public void ReleaseAllReleasesHeldPedalsThenTakesNextReportAsHeldState()
     {
         var state = new SavantEliteProgramState();
         state.Process(AllUp);
@@ -35,18 +35,19 @@ public sealed class SavantEliteProgramStateTests
 
         Assert.Equal([new PedalTransition(1, false)], state.ReleaseAll());
         Assert.Empty(state.Process(Held(5)));
-        Assert.Empty(state.Process(AllUp));
-        Assert.Equal([new PedalTransition(0, true)], state.Process(Held(5)));
+        Assert.Equal([new PedalTransition(0, false)], state.Process(AllUp));
     }
 
     [Fact]
-    public void PedalDownAtStartGivesNeitherPressNorRelease()
+    public void PedalDownAtStartGivesNoPressButOtherPedalsAndItsReleaseAreReported()
     {
         var state = new SavantEliteProgramState();
 
         Assert.Empty(state.Process(Held(7)));
-        Assert.Empty(state.Process(AllUp));
-        Assert.Equal([new PedalTransition(2, true)], state.Process(Held(7)));
+        Assert.Equal([new PedalTransition(0, true)], state.Process(Held(7, 5)));
+        Assert.Equal(
+            [new PedalTransition(0, false), new PedalTransition(2, false)],
+            state.Process(AllUp));
     }
 
     [Theory]
