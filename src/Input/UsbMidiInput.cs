@@ -55,7 +55,7 @@ public readonly record struct UsbMidiInputMessage(
             $"CC · ch {Channel} · {Data1} · value {Data2}",
         UsbMidiInputMessageKind.ProgramChange =>
             $"Program · ch {Channel} · {Data1}",
-        _ => $"Unsupported MIDI status 0x{(byte)(PackedValue & 0xFFu):X2}",
+        _ => $"Unsupported MIDI status 0x{PackedValue & 0xFFu:X2}",
     };
 }
 
